@@ -25,9 +25,10 @@ namespace SurfGuardDns.Tests
             // Installed as the build lays it out: the dashboard in a folder below config.json.
             string install = Path.Combine(Path.GetTempPath(), "sg-dashboard-" + Guid.NewGuid().ToString("N"));
             string app = Path.Combine(install, "dashboard");
+            string exe = Path.Combine(app, "SurfGuardDashboard.exe");
             string built = Path.Combine(TestFiles.RepoRoot(), "out", "dashboard");
             Directory.CreateDirectory(Path.Combine(app, "ui"));
-            File.Copy(Path.Combine(built, "SurfGuardDashboard.exe"), Path.Combine(app, "SurfGuardDashboard.exe"));
+            File.Copy(Path.Combine(built, "SurfGuardDashboard.exe"), exe);
             File.Copy(Path.Combine(built, "ui", "dashboard.htm"), Path.Combine(app, "ui", "dashboard.htm"));
             File.WriteAllText(Path.Combine(install, "config.json"),
                 "{ \"safeSearch\": true, \"categories\": {" +
@@ -49,7 +50,7 @@ namespace SurfGuardDns.Tests
                     "{\"ts\":\"" + today + "T08:03:00\",\"cat\":\"ads\"}\n");
 
                 string stderr;
-                Assert.Equal(0, RunDashboard(Path.Combine(app, "SurfGuardDashboard.exe"), out stderr));
+                Assert.Equal(0, RunDashboard(exe, out stderr));
                 string js = File.ReadAllText(Path.Combine(app, "ui", "live-data.js"));
                 Assert.StartsWith("window.SG = {", js);
                 Assert.Contains("\"upstream\":\"192.0.2.53\"", js);
@@ -63,7 +64,7 @@ namespace SurfGuardDns.Tests
                 Assert.DoesNotContain(today + "T08:03:00", js);
 
                 File.Delete(Path.Combine(app, "ui", "dashboard.htm"));
-                Assert.Equal(3, RunDashboard(Path.Combine(app, "SurfGuardDashboard.exe"), out stderr));
+                Assert.Equal(3, RunDashboard(exe, out stderr));
                 Assert.Contains("SciterLoadFile failed", stderr);
             }
             finally

@@ -9,8 +9,7 @@ namespace SurfGuardDns.Tests
         [Fact]
         public void LoadReadsUpstreamSafeSearchAndCategoriesInOrder()
         {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path,
+            string path = TestFiles.WriteTemp(
                 "{ \"upstream\": \"127.0.0.2\", \"safeSearch\": TRUE, \"categories\": {\n" +
                 "  \"malware\": { \"enabled\": true, \"file\": \"C:\\\\lists\\\\malware.txt\" },\n" +
                 "  \"ads\": { \"file\": \"blocklists/ads.txt\", \"enabled\": false },\n" +
@@ -36,8 +35,7 @@ namespace SurfGuardDns.Tests
             Assert.False(missing.SafeSearch);
             Assert.Empty(missing.Categories);
 
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, "{ \"safeSearch\": true }");
+            string path = TestFiles.WriteTemp("{ \"safeSearch\": true }");
             var partial = Config.Load(path);
             File.Delete(path);
             Assert.Equal("1.1.1.1", partial.Upstream);
@@ -48,17 +46,10 @@ namespace SurfGuardDns.Tests
 
     public class DomainMatcherTests
     {
-        private static string Write(string text)
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, text);
-            return path;
-        }
-
         [Fact]
         public void LoadCategoryTakesEachLineFormat()
         {
-            string path = Write(
+            string path = TestFiles.WriteTemp(
                 "# comment\n! adblock comment\n\n" +
                 "0.0.0.0 hosts.test\n127.0.0.1 loopback.test\n||adblock.test^$third-party\n" +
                 "Bare.Test.   # inline comment\n" +
@@ -79,9 +70,9 @@ namespace SurfGuardDns.Tests
         [Fact]
         public void MatchWalksParentsAndAllowlistWins()
         {
-            string ads = Write("tracker.test\nx.y.test\n");
-            string malware = Write("tracker.test\nevil.test\n");
-            string allow = Write("safe.tracker.test\nx.y.test\n");
+            string ads = TestFiles.WriteTemp("tracker.test\nx.y.test\n");
+            string malware = TestFiles.WriteTemp("tracker.test\nevil.test\n");
+            string allow = TestFiles.WriteTemp("safe.tracker.test\nx.y.test\n");
             var m = new DomainMatcher();
             m.LoadCategory("ads", ads);
             m.LoadCategory("malware", malware);

@@ -22,6 +22,14 @@ namespace SurfGuardDns.Tests
             return dir.FullName;
         }
 
+        /// <summary>A new temporary file holding the text.</summary>
+        public static string WriteTemp(string text)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, text);
+            return path;
+        }
+
         /// <summary>Reads a file that the service may still hold open for writing.</summary>
         public static string ReadShared(string path)
         {
