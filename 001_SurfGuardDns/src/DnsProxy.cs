@@ -133,12 +133,16 @@ namespace SurfGuardDns
                 // forward to upstream and return whatever it says
                 using (var up = new UdpClient())
                 {
-                    // After 3 seconds, Receive throws; the client gets no reply and the error is
-                    // reported through OnError.
+                    // After 3 seconds without a datagram, Receive throws; the client gets no reply
+                    // and the error is reported through OnError.
                     up.Client.ReceiveTimeout = 3000;
                     up.Send(req, req.Length, _upstream);
                     var remote2 = new IPEndPoint(IPAddress.Any, 0);
-                    byte[] resp = up.Receive(ref remote2);
+                    byte[] resp;
+                    // Only the upstream's answer to this transaction ID is relayed; other datagrams
+                    // are skipped.
+                    do resp = up.Receive(ref remote2);
+                    while (!remote2.Equals(_upstream) || resp.Length < 2 || resp[0] != req[0] || resp[1] != req[1]);
                     _listener.Send(resp, resp.Length, client);
                     Interlocked.Increment(ref Forwarded);
                 }
