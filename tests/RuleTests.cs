@@ -52,16 +52,16 @@ namespace SurfGuardDns.Tests
             string path = TestFiles.WriteTemp(
                 "# comment\n! adblock comment\n\n" +
                 "0.0.0.0 hosts.test\n127.0.0.1 loopback.test\n||adblock.test^$third-party\n" +
-                "Bare.Test.   # inline comment\n" +
+                "Bare.Test.   # inline comment\n0.0.0.0\ttab.test\n" +
                 "localhost\n0.0.0.0 one.test two.test\nhttp://url.test/ad\n");
             var m = new DomainMatcher();
             m.LoadCategory("ads", path);
             m.LoadCategory("missing", path + ".none");
             File.Delete(path);
 
-            Assert.Equal(4, m.Counts["ads"]);
+            Assert.Equal(5, m.Counts["ads"]);
             Assert.Equal(0, m.Counts["missing"]);
-            foreach (var host in new[] { "hosts.test", "loopback.test", "adblock.test", "bare.test" })
+            foreach (var host in new[] { "hosts.test", "loopback.test", "adblock.test", "bare.test", "tab.test" })
                 Assert.Equal("ads", m.MatchCategory(host));
             foreach (var host in new[] { "localhost", "one.test", "two.test", "url.test" })
                 Assert.Null(m.MatchCategory(host));

@@ -101,7 +101,8 @@ namespace SurfGuardDns
         private static string Normalize(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return null;
-            var line = raw.Trim();
+            // Tabs count as spaces, so a hosts line may separate address and domain with either.
+            var line = raw.Trim().Replace('\t', ' ');
             if (line.StartsWith("#") || line.StartsWith("!")) return null;
             // Each prefix includes exactly one trailing space; the substring lengths 8 and 10 are
             // the prefix lengths including that space.
