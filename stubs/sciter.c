@@ -1,7 +1,9 @@
 /* Stand-in for sciter.dll, the Sciter HTML renderer, which is not rebuilt here: SciterAPI()
    hands out a table laid out as the dashboard's Program.Fn reads it (a 4-byte version, then one
    function pointer a slot from offset 8). Slot 30 makes a "window" (a non-zero handle, nothing
-   is drawn); slot 6 "loads" the page and succeeds only when the file can be read. */
+   is drawn) that points at an int: non-zero when it was made with SW_MAIN (0x80), the flag for a
+   window whose closing ends the application; slot 6 "loads" the page and succeeds only when the
+   file can be read. */
 #include <stdio.h>
 #include "utf16.h"
 
@@ -9,7 +11,8 @@ static int window;
 
 static void *create_window(unsigned flags, void *frame, void *delegate, void *param, void *parent)
 {
-    (void)flags; (void)frame; (void)delegate; (void)param; (void)parent;
+    (void)frame; (void)delegate; (void)param; (void)parent;
+    window = (flags & 0x80) != 0;
     return &window;
 }
 

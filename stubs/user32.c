@@ -1,17 +1,23 @@
 /* Stand-in for user32.dll, Windows' window manager, which is not rebuilt here: only the calls
-   the dashboard's Program makes. GetMessage answers that the window has closed, so the message
-   loop ends; MessageBox writes its caption and text to stderr; the others do nothing. */
+   the dashboard's Program makes. The user closes the shown window at once: if it is the main
+   window (libsciter's handle says so), GetMessage answers WM_QUIT and the message loop ends; else
+   no message ever comes and GetMessage waits for good. MessageBox writes its caption and text to
+   stderr; the others do nothing. */
 #include <stdio.h>
+#include <unistd.h>
 #include "utf16.h"
+
+static int *shown;
 
 int GetMessage(void *msg, void *hwnd, unsigned min, unsigned max)
 {
     (void)msg; (void)hwnd; (void)min; (void)max;
-    return 0;
+    if (shown && *shown) return 0;
+    for (;;) pause();
 }
 int TranslateMessage(void *msg) { (void)msg; return 1; }
 void *DispatchMessage(void *msg) { (void)msg; return 0; }
-int ShowWindow(void *hwnd, int cmd) { (void)hwnd; (void)cmd; return 1; }
+int ShowWindow(void *hwnd, int cmd) { (void)cmd; shown = hwnd; return 1; }
 int UpdateWindow(void *hwnd) { (void)hwnd; return 1; }
 int SetWindowText(void *hwnd, const uint16_t *text) { (void)hwnd; (void)text; return 1; }
 void *LoadImage(void *hinst, const uint16_t *name, unsigned type, int cx, int cy, unsigned load)

@@ -13,8 +13,11 @@ namespace SurfGuardDns.Tests
             psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(TestFiles.RepoRoot(), "stubs");
             using (var p = Process.Start(psi))
             {
+                // The stand-in closes the window at once; the process must end with it.
+                bool exited = p.WaitForExit(30000);
+                if (!exited) p.Kill();
                 stderr = p.StandardError.ReadToEnd();
-                p.WaitForExit();
+                Assert.True(exited, "the dashboard kept running after its window closed");
                 return p.ExitCode;
             }
         }

@@ -66,7 +66,8 @@ internal static class Program {
             var fnCreate = (FnCreateWindow)Marshal.GetDelegateForFunctionPointer(Fn(api, 30), typeof(FnCreateWindow));
             var fnLoad = (FnLoadFile)Marshal.GetDelegateForFunctionPointer(Fn(api, 6), typeof(FnLoadFile));
 
-            uint flags = 0x3000u | 0x0072u;
+            // 0x0080 makes it the main window: closing it posts the quit message that ends the loop.
+            uint flags = 0x3000u | 0x0072u | 0x0080u;
             // The rectangle is in screen coordinates: 1200 by 860 pixels, placed at 100,60.
             RECT r; r.left = 100; r.top = 60; r.right = 1300; r.bottom = 920;
 
