@@ -41,6 +41,8 @@ namespace SurfGuardDns.Tests
 
             string activity = Path.Combine(TestFiles.DataDir, "activity.jsonl");
             string saved = File.Exists(activity) ? TestFiles.ReadShared(activity) : null;
+            string serviceLog = Path.Combine(TestFiles.DataDir, "service.log");
+            string savedLog = File.Exists(serviceLog) ? TestFiles.ReadShared(serviceLog) : null;
             string today = DateTime.Now.ToString("yyyy-MM-dd"), earlier = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
             Directory.CreateDirectory(TestFiles.DataDir);
             try
@@ -51,6 +53,10 @@ namespace SurfGuardDns.Tests
                     "{\"ts\":\"" + today + "T08:02:00\",\"cat\":\"safesearch\",\"host\":\"www.google.com\"}\n" +
                     "{\"ts\":\"" + earlier + "T23:00:00\",\"cat\":\"malware\",\"host\":\"old.malware.test\"}\n" +
                     "{\"ts\":\"" + today + "T08:03:00\",\"cat\":\"ads\"}\n");
+                // Started, stopped, and started again five minutes ago.
+                string start = "  === SurfGuardDns service starting ===\n", stop = "  === SurfGuardDns service stopping ===\n";
+                File.WriteAllText(serviceLog, DateTime.Now.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss") + start +
+                    DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss") + stop + DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss") + start);
 
                 string stderr;
                 Assert.Equal(0, RunDashboard(exe, out stderr));
@@ -65,14 +71,19 @@ namespace SurfGuardDns.Tests
                 Assert.Contains("\"host\":\"old.malware.test\"", js);
                 Assert.Contains("\"host\":\"b.adserver.test\"", js);
                 Assert.DoesNotContain(today + "T08:03:00", js);
+                long uptime = long.Parse(System.Text.RegularExpressions.Regex.Match(js, "\"uptimeSec\":(\\d+)").Groups[1].Value);
+                Assert.InRange(uptime, 300, 360);
 
+                File.AppendAllText(serviceLog, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + stop);
                 File.Delete(Path.Combine(app, "ui", "dashboard.htm"));
                 Assert.Equal(3, RunDashboard(exe, out stderr));
                 Assert.Contains("SciterLoadFile failed", stderr);
+                Assert.Contains("\"uptimeSec\":0,", File.ReadAllText(Path.Combine(app, "ui", "live-data.js")));
             }
             finally
             {
                 if (saved != null) File.WriteAllText(activity, saved); else File.Delete(activity);
+                if (savedLog != null) File.WriteAllText(serviceLog, savedLog); else File.Delete(serviceLog);
                 Directory.Delete(install, true);
             }
         }

@@ -108,9 +108,18 @@ internal static class LiveData {
         try {
             string logService = Path.Combine(dataDir, "service.log");
             if (File.Exists(logService)) {
-                // Uptime is measured from the service log's creation time, not from the process
-                // start.
-                uptimeSec = (long)(DateTime.Now - File.GetCreationTime(logService)).TotalSeconds;
+                // Uptime is measured from the time stamp of the last "starting" line; a "stopping"
+                // line after it means the service is not up, and uptime stays 0.
+                using (FileStream fs = new FileStream(logService, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (StreamReader sr = new StreamReader(fs)) {
+                    string line;
+                    DateTime? started = null;
+                    while ((line = sr.ReadLine()) != null) {
+                        if (line.EndsWith("=== SurfGuardDns service starting ===")) started = DateTime.ParseExact(line.Substring(0, 19), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                        else if (line.EndsWith("=== SurfGuardDns service stopping ===")) started = null;
+                    }
+                    if (started.HasValue) uptimeSec = (long)(DateTime.Now - started.Value).TotalSeconds;
+                }
             }
         } catch {}
 
