@@ -84,9 +84,6 @@ namespace SurfGuardDns.Tests
             finally
             {
                 onStop.Invoke(service, null);
-                // OnStop leaves the activity log open, as the process ends next under a service
-                // manager; here it is closed so that the dashboard test can rewrite the file.
-                ((IDisposable)typeof(SurfGuardService).GetField("_activity", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Dispose();
                 if (!upstream.HasExited) upstream.Kill();
                 upstream.WaitForExit();
             }

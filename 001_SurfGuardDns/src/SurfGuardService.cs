@@ -73,6 +73,7 @@ namespace SurfGuardDns
             {
                 Log("=== SurfGuardDns service stopping ===");
                 if (_proxy != null) _proxy.Stop();
+                lock (_actLock) { if (_activity != null) { _activity.Close(); _activity = null; } }
                 if (_log != null) { _log.Flush(); _log.Close(); _log = null; }
             }
             catch { }
