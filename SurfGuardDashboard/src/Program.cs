@@ -22,6 +22,7 @@ internal static class Program {
     private const int ICON_BIG = 1;
     private const uint IMAGE_ICON = 1;
     private const uint LR_LOADFROMFILE = 0x00000010;
+    private const uint MB_ICONERROR = 0x00000010;
 
     /// <summary>
     /// Function slots follow an 8-byte header, one pointer each. For example, index 6 on a 64-bit
@@ -107,7 +108,7 @@ internal static class Program {
     }
 
     private static void MsgBox(string s) {
-        MessageBox(IntPtr.Zero, s, "Surf Guard DNS", LR_LOADFROMFILE);
+        MessageBox(IntPtr.Zero, s, "Surf Guard DNS", MB_ICONERROR);
     }
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int MessageBox(IntPtr h, string text, string caption, uint type);
