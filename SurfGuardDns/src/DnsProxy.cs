@@ -60,10 +60,7 @@ namespace SurfGuardDns
                     Interlocked.Increment(ref Queries);
 
                     // hand each query to the thread pool so the receive loop keeps going
-                    var clientCopy = remote;
-                    // The endpoint is copied per iteration so each queued work item keeps its own
-                    // client.
-                    ThreadPool.QueueUserWorkItem(_ => Handle(req, clientCopy));
+                    ThreadPool.QueueUserWorkItem(_ => Handle(req, remote));
                 }
                 catch (SocketException) { if (!_running) break; }
                 catch (ObjectDisposedException) { break; }
@@ -105,8 +102,8 @@ namespace SurfGuardDns
                         // A rewrite is counted as Forwarded, not Blocked, but it is still raised
                         // through OnBlock with category "safesearch" so it gets logged.
                         Interlocked.Increment(ref Forwarded);
-                        var fwd = OnBlock;
-                        if (fwd != null) fwd(host, client, "safesearch");
+                        var onBlock = OnBlock;
+                        if (onBlock != null) onBlock(host, client, "safesearch");
                     }
                     return;
                 }
