@@ -82,8 +82,7 @@ namespace SurfGuardDns
         private bool BootstrapFromExeDir(string exeDir, out DnsProxy proxy)
         {
             proxy = null;
-            string dir = exeDir;
-            string cfgPath = Path.Combine(dir, "config.json");
+            string cfgPath = Path.Combine(exeDir, "config.json");
             var cfg = Config.Load(cfgPath);
 
             var matcher = new DomainMatcher();
@@ -92,14 +91,14 @@ namespace SurfGuardDns
             {
                 if (!cat.Enabled) { Log("[INIT] " + cat.Name + " (disabled)"); continue; }
                 // Relative list paths are resolved against the executable directory.
-                string p = Path.IsPathRooted(cat.File) ? cat.File : Path.Combine(dir, cat.File);
+                string p = Path.IsPathRooted(cat.File) ? cat.File : Path.Combine(exeDir, cat.File);
                 matcher.LoadCategory(cat.Name, p);
                 // TryGetValue leaves n at 0 if the category was never recorded.
                 int n; matcher.Counts.TryGetValue(cat.Name, out n);
                 Log("[INIT] " + cat.Name.PadRight(10) + " " + n.ToString().PadLeft(7) + " domains");
             }
             // Optional allowlist
-            string allow = Path.Combine(dir, "blocklists", "allowlist.txt");
+            string allow = Path.Combine(exeDir, "blocklists", "allowlist.txt");
             matcher.LoadAllowlist(allow);
             if (matcher.AllowCount > 0) Log("[INIT] allowlist " + matcher.AllowCount + " domains");
             Log("[INIT] total blocked: " + matcher.TotalCount);
@@ -108,7 +107,7 @@ namespace SurfGuardDns
             // over the cfg.Upstream default.
             string upstream = cfg.Upstream;
             {
-                var pickPath = Path.Combine(dir, "upstream-dns.txt");
+                var pickPath = Path.Combine(exeDir, "upstream-dns.txt");
                 if (System.IO.File.Exists(pickPath))
                     foreach (var line in System.IO.File.ReadAllLines(pickPath)) {
                         var t = line.Trim();
